@@ -1,0 +1,5 @@
+CREATE TABLE IF NOT EXISTS cap_message (
+    Id BIGINT AUTO_INCREMENT PRIMARY KEY,
+    ExchangeName VARCHAR(255),
+    MessagePayload LONGTEXT
+);
