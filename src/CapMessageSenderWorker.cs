@@ -69,15 +69,15 @@ public class CapMessageSenderWorker
 
         foreach (var capMessage in capMessages)
         {
-            // After Stop, messages in the current batch are still removed but no longer published.
+            // After Stop, messages are neither published nor removed, so they stay in the table.
             if (_isEnabled)
             {
                 publisher.Publish(_instance, capMessage.ExchangeName, capMessage.MessagePayload);
-            }
 
-            // Removal comes after Publish, so if Publish throws the message stays in the table and
-            // is picked again on a later tick.
-            picker.Remove(capMessage);
+                // Removal comes after Publish, so if Publish throws the message stays in the table and
+                // is picked again on a later tick.
+                picker.Remove(capMessage);
+            }
         }
     }
 

@@ -72,8 +72,10 @@ public class CapMessageJobTests
         Assert.Equal("not support kafka", e.Message);
     }
 
-    [Fact]
-    public async Task Worker_KeepsRowWhenBrokerIsUnreachable()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Worker_KeepsRowWhenBrokerIsUnreachableOrWorkerIsStopped(bool stop)
     {
         var configuration = new ConfigurationBuilder().AddConfiguration(StartConfiguration).AddInMemoryCollection(new Dictionary<string, string>
         {
@@ -89,6 +91,10 @@ public class CapMessageJobTests
         db.SaveChanges();
 
         worker.Start();
+        if (stop)
+        {
+            worker.Stop();
+        }
         await Task.Delay(3500);
 
         Assert.True(db.Set<CapMessage>().Any(x => x.Id == row.Id));
