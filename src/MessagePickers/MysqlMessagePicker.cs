@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Sysato.Module.CapMessage.Api.MessagePickers;
 
-public class MysqlMessagePicker : IMessagePicker, ITransientDependency
+public class MysqlMessagePicker : IMessagePicker, ITransientDependency, IDisposable
 {
     private string _connectionString;
     private readonly ILogger _logger;
@@ -44,5 +44,13 @@ public class MysqlMessagePicker : IMessagePicker, ITransientDependency
         {
             _db = new CapMessageSqlDbContext(_connectionString);
         }
+    }
+
+    /// <summary>
+    /// Called by the scope the picker was resolved from, when that scope ends.
+    /// </summary>
+    public void Dispose()
+    {
+        _db?.Dispose();
     }
 }
