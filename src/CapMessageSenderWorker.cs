@@ -17,7 +17,7 @@ namespace Sysato.Module.CapMessage.Api;
 public class CapMessageSenderWorker
 {
     private readonly string _instance;
-    private readonly string _publisherType;
+    private readonly string _inputType;
     private readonly IConfigurationSection _inputConfig;
     private readonly string _outputType;
     private readonly IConfigurationSection _outputConfig;
@@ -26,10 +26,10 @@ public class CapMessageSenderWorker
     private ConcurrentTimer _timer;
     private bool _isEnabled;
 
-    public CapMessageSenderWorker(string instance, string publisherType, IConfigurationSection inputConfig, string outputType, IConfigurationSection outputConfig, IServiceProvider serviceProvider, ILogger logger)
+    public CapMessageSenderWorker(string instance, string inputType, IConfigurationSection inputConfig, string outputType, IConfigurationSection outputConfig, IServiceProvider serviceProvider, ILogger logger)
     {
         _instance = instance;
-        _publisherType = publisherType;
+        _inputType = inputType;
         _inputConfig = inputConfig;
         _outputType = outputType;
         _outputConfig = outputConfig;
@@ -93,11 +93,11 @@ public class CapMessageSenderWorker
 
     private IMessagePicker GetMessagePicker(IServiceScope scope)
     {
-        if (_publisherType == "mysql")
+        if (_inputType == "mysql")
         {
             return scope.ServiceProvider.GetRequiredService<MysqlMessagePicker>();
         }
-        throw new NotImplementedException("不支持的 inputType: " + _publisherType);
+        throw new NotImplementedException("不支持的 inputType: " + _inputType);
     }
 
     /// <summary>
