@@ -8,7 +8,7 @@ namespace Sysato.Module.CapMessage.Api;
 /// </summary>
 public interface IMessagePublisher
 {
-    Task PublishAsync(string instance, string topicName, string messageMessagePayload);
-    void Publish(string instance, string topicName, string messageMessagePayload);
+    Task PublishAsync(string instance, string topicName, string messagePayload);
+    void Publish(string instance, string topicName, string messagePayload);
     void Init(string instance, IConfigurationSection configurationSection);
 }

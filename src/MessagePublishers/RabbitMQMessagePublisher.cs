@@ -17,9 +17,9 @@ public class RabbitMQMessagePublisher : IMessagePublisher, IScopedDependency
         _messageBus = messageBus;
     }
 
-    public Task PublishAsync(string instance, string topicName, string messageMessagePayload)
+    public Task PublishAsync(string instance, string topicName, string messagePayload)
     {
-        return _messageBus.PublishMessageAsync(instance, topicName, messageMessagePayload);
+        return _messageBus.PublishMessageAsync(instance, topicName, messagePayload);
     }
 
     public void Init(string instance, IConfigurationSection configurationSection)
@@ -29,8 +29,8 @@ public class RabbitMQMessagePublisher : IMessagePublisher, IScopedDependency
     /// <summary>
     /// Blocking form used by the worker loop.
     /// </summary>
-    public void Publish(string instance, string topicName, string messageMessagePayload)
+    public void Publish(string instance, string topicName, string messagePayload)
     {
-        _messageBus.PublishMessage(instance, topicName, messageMessagePayload);
+        _messageBus.PublishMessage(instance, topicName, messagePayload);
     }
 }
