@@ -42,7 +42,7 @@ public class CapMessageSenderWorker
         // Ticks every 1000 ms, so the outbox is polled about once a second.
         _timer = new ConcurrentTimer(_logger, 1000);
         _timer.Interval = 1000;
-        _timer.Elapsed += MyOnTimer;
+        _timer.Elapsed += OnTimerElapsed;
         _timer.Start();
         _isEnabled = true;
     }
@@ -104,16 +104,16 @@ public class CapMessageSenderWorker
     /// Catches every failure so one bad tick does not stop later ticks; the 500 ms pause slows
     /// repeated failures.
     /// </summary>
-    private void MyOnTimer(object sender, ConcurrentTimerElapsedEventArgs e)
+    private void OnTimerElapsed(object sender, ConcurrentTimerElapsedEventArgs e)
     {
         try
         {
             OnWork();
         }
-        catch (Exception e1)
+        catch (Exception ex)
         {
             Thread.Sleep(500);
-            _logger.LogError(Constants.LogEventCheckCapConfig, e1, "发生错误");
+            _logger.LogError(Constants.LogEventCheckCapConfig, ex, "发生错误");
         }
     }
 
